@@ -148,7 +148,7 @@ namespace EIBnetIP_NAT_Support
         }
 		#endregion
 
-		private TunDevListEntry	m_tdle = null;
+		private TunDevListEntry	m_tdle;
 
 		public TunDevListEntry TD_ListEntry
 		{
