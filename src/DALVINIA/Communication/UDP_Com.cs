@@ -76,7 +76,19 @@ namespace DALVINIA.Communication
         {
             if (IsConnected)
             {
-                m_sock.Send(data);
+                try
+                {
+                    m_sock.Send(data);
+                }
+                catch (SocketException)
+                {
+                    // A refused datagram can show on the next send as well (Linux); it is
+                    // reported like a receive error, unless the receiver has ended already.
+                    if (!m_ExitNow)
+                    {
+                        SendError();
+                    }
+                }
             }
         }
 
@@ -166,7 +178,12 @@ namespace DALVINIA.Communication
                     break;
 
                     default:
-                    SendError();
+                    // Mono ends the receive of a closed socket with another code (10060), so
+                    // after Close no error is raised for it either.
+                    if (!m_ExitNow)
+                    {
+                        SendError();
+                    }
                     break;
                 }
             }
