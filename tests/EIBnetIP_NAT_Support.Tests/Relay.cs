@@ -108,22 +108,34 @@ namespace EIBnetIP_NAT_Support.Tests
         }
 
         /// <summary>
-        /// The tool's CONNECT_REQUEST of the given connection type; returns it as the device
-        /// receives it.
+        /// The tool's CONNECT_REQUEST of the given connection type (3 device management,
+        /// 4 tunnel); returns it as the device receives it.
         /// </summary>
-        public byte[] Connect(byte conType)
+        public byte[] Connect(byte conType, UdpClient ctrl, UdpClient data)
         {
-            FromTool(ToolCtrl, Frame(0x0205, Concat(Hpai(ToolCtrl), Hpai(ToolData), new byte[] { 0x04, conType, 0x02, 0x00 })));
+            FromTool(ctrl, Frame(0x0205, Concat(Hpai(ctrl), Hpai(data), new byte[] { 0x04, conType, 0x02, 0x00 })));
             return Receive(Device);
         }
 
         /// <summary>
         /// The device's CONNECT_RESPONSE with its own endpoint; returns it as the tool receives it.
         /// </summary>
-        public byte[] Accept(byte chid, byte conType)
+        public byte[] Accept(byte chid, byte conType, UdpClient ctrl)
         {
             FromDevice(Frame(0x0206, Concat(new byte[] { chid, 0x00 }, Hpai(Device), new byte[] { 0x04, conType, 0x11, 0xFF })));
-            return Receive(ToolCtrl);
+            return Receive(ctrl);
+        }
+
+        public void AssertToDevice(UdpClient from, byte[] frame)
+        {
+            FromTool(from, frame);
+            Assert.Equal(frame, Receive(Device));
+        }
+
+        public void AssertToTool(byte[] frame, UdpClient to)
+        {
+            FromDevice(frame);
+            Assert.Equal(frame, Receive(to));
         }
 
         public void Dispose()

@@ -1,4 +1,7 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace EIBnetIP_NAT_Support.Tests
@@ -20,18 +23,131 @@ namespace EIBnetIP_NAT_Support.Tests
         {
             using (Relay r = new Relay())
             {
-                byte[] req = r.Connect(0x04);
+                byte[] req = r.Connect(0x04, r.ToolCtrl, r.ToolData);
                 Assert.Equal(NoEndpoint, Part(req, 6, 8));
                 Assert.Equal(NoEndpoint, Part(req, 14, 8));
 
-                byte[] resp = r.Accept(0x07, 0x04);
+                byte[] resp = r.Accept(0x07, 0x04, r.ToolCtrl);
                 Assert.Equal(RelayEndpoint, Part(resp, 8, 8));
                 Assert.Equal(0x07, resp[6]);
 
-                byte[] tunReq = Relay.Frame(0x0420, 0x04, 0x07, 0x00, 0x00, 0x29, 0x00, 0xBC, 0xE0, 0x11, 0x01, 0x0A, 0x03, 0x01, 0x00, 0x81);
-                r.FromDevice(tunReq);
-                Assert.Equal(tunReq, r.Receive(r.ToolData));
+                r.AssertToTool(Relay.Frame(0x0420, 0x04, 0x07, 0x00, 0x00, 0x29, 0x00, 0xBC, 0xE0, 0x11, 0x01, 0x0A, 0x03, 0x01, 0x00, 0x81), r.ToolData);
+                r.AssertToDevice(r.ToolData, Relay.Frame(0x0421, 0x04, 0x07, 0x00, 0x00));
+                r.AssertToDevice(r.ToolData, Relay.Frame(0x0420, 0x04, 0x07, 0x01, 0x00, 0x11, 0x00, 0xBC, 0xE0, 0x00, 0x00, 0x0A, 0x03, 0x01, 0x00, 0x80));
+                r.AssertToTool(Relay.Frame(0x0421, 0x04, 0x07, 0x01, 0x00), r.ToolData);
             }
+        }
+
+        [Fact]
+        public void DeviceManagementConnectionIsRelayedUntilTheDeviceConfirmsTheDisconnect()
+        {
+            using (Relay r = new Relay())
+            {
+                byte[] req = r.Connect(0x03, r.ToolCtrl, r.ToolData);
+                Assert.Equal(NoEndpoint, Part(req, 6, 8));
+                Assert.Equal(NoEndpoint, Part(req, 14, 8));
+                Assert.Equal(RelayEndpoint, Part(r.Accept(0x09, 0x03, r.ToolCtrl), 8, 8));
+
+                r.AssertToTool(Relay.Frame(0x0310, 0x04, 0x09, 0x00, 0x00, 0xFC, 0x00, 0x00, 0x01, 0x01, 0x01), r.ToolData);
+                r.AssertToDevice(r.ToolData, Relay.Frame(0x0311, 0x04, 0x09, 0x00, 0x00));
+                r.AssertToDevice(r.ToolData, Relay.Frame(0x0310, 0x04, 0x09, 0x01, 0x00, 0xFC, 0x00, 0x00, 0x01, 0x01, 0x01));
+                r.AssertToTool(Relay.Frame(0x0311, 0x04, 0x09, 0x01, 0x00), r.ToolData);
+
+                r.FromTool(r.ToolCtrl, Relay.Frame(0x0209, Relay.Concat(new byte[] { 0x09, 0x00 }, Relay.Hpai(r.ToolCtrl))));
+                Assert.Equal(NoEndpoint, Part(r.Receive(r.Device), 8, 8));
+                r.AssertToTool(Relay.Frame(0x020A, 0x09, 0x00), r.ToolCtrl);
+
+                r.FromDevice(Relay.Frame(0x0310, 0x04, 0x09, 0x02, 0x00, 0xFC, 0x00, 0x00, 0x01, 0x01, 0x01));
+                Assert.True(Relay.Dropped(r.ToolData));
+            }
+        }
+
+        [Fact]
+        public void ConnectionStateGoesByChannelAndTheDevicesDisconnectEndsTheConnection()
+        {
+            using (Relay r = new Relay())
+            using (UdpClient devCtrl = Relay.Open())
+            using (UdpClient devData = Relay.Open())
+            {
+                r.Connect(0x04, r.ToolCtrl, r.ToolData);
+                r.Accept(0x07, 0x04, r.ToolCtrl);
+                r.Connect(0x03, devCtrl, devData);
+                r.Accept(0x09, 0x03, devCtrl);
+
+                r.FromTool(devCtrl, Relay.Frame(0x0207, Relay.Concat(new byte[] { 0x09, 0x00 }, Relay.Hpai(devCtrl))));
+                Assert.Equal(NoEndpoint, Part(r.Receive(r.Device), 8, 8));
+                r.AssertToTool(Relay.Frame(0x0208, 0x09, 0x00), devCtrl);
+                r.AssertToTool(Relay.Frame(0x0208, 0x07, 0x00), r.ToolCtrl);
+
+                r.FromDevice(Relay.Frame(0x020A, 0x07, 0x21));
+                Assert.True(Relay.Dropped(r.ToolCtrl));
+
+                r.FromDevice(Relay.Frame(0x0209, Relay.Concat(new byte[] { 0x07, 0x00 }, Relay.Hpai(r.Device))));
+                Assert.Equal(RelayEndpoint, Part(r.Receive(r.ToolCtrl), 8, 8));
+                r.AssertToDevice(r.ToolCtrl, Relay.Frame(0x020A, 0x07, 0x00));
+
+                r.FromDevice(Relay.Frame(0x0420, 0x04, 0x07, 0x00, 0x00, 0x29, 0x00, 0xBC, 0xE0, 0x11, 0x01, 0x0A, 0x03, 0x01, 0x00, 0x81));
+                Assert.True(Relay.Dropped(r.ToolData));
+            }
+        }
+
+        [Fact]
+        public void FailedConnectGoesToTheLastConnectRequestsKind()
+        {
+            using (Relay r = new Relay())
+            using (UdpClient devCtrl = Relay.Open())
+            {
+                byte[] refused = Relay.Frame(0x0206, 0x00, 0x24);
+
+                r.Connect(0x04, r.ToolCtrl, r.ToolData);
+                r.AssertToTool(refused, r.ToolCtrl);
+
+                r.Connect(0x03, devCtrl, r.ToolData);
+                r.AssertToTool(refused, devCtrl);
+            }
+        }
+
+        [Fact]
+        public void FramesOfAnotherVersionOrHeaderLengthAreDropped()
+        {
+            using (Relay r = new Relay())
+            {
+                r.Connect(0x04, r.ToolCtrl, r.ToolData);
+                r.Accept(0x07, 0x04, r.ToolCtrl);
+
+                byte[] otherVersion = Relay.Frame(0x0420, 0x04, 0x07, 0x00, 0x00, 0x29, 0x00, 0xBC, 0xE0, 0x11, 0x01, 0x0A, 0x03, 0x01, 0x00, 0x81);
+                otherVersion[1] = 0x20;
+                r.FromDevice(otherVersion);
+                Assert.True(Relay.Dropped(r.ToolData));
+
+                byte[] otherHeaderLength = Relay.Frame(0x0421, 0x04, 0x07, 0x00, 0x00);
+                otherHeaderLength[0] = 0x08;
+                r.FromTool(r.ToolData, otherHeaderLength);
+                Assert.True(Relay.Dropped(r.Device));
+            }
+        }
+
+        [Fact]
+        public void RefusedDeviceRaisesTunDevErrorButCloseRaisesNone()
+        {
+            using (Relay r = new Relay())
+            {
+                ManualResetEvent raised = new ManualResetEvent(false);
+                r.Td.ErrorHandlers += delegate { raised.Set(); };
+                r.Ls.ErrorHandlers += delegate { };
+                r.Device.Close();
+                r.FromTool(r.ToolCtrl, Relay.Frame(0x0205, Relay.Concat(Relay.Hpai(r.ToolCtrl), Relay.Hpai(r.ToolData), new byte[] { 0x04, 0x04, 0x02, 0x00 })));
+                Assert.True(raised.WaitOne(3000));
+            }
+
+            bool closeRaised = false;
+            using (Relay r = new Relay())
+            {
+                r.Td.ErrorHandlers += delegate { closeRaised = true; };
+                r.Ls.ErrorHandlers += delegate { closeRaised = true; };
+            }
+            Thread.Sleep(500);
+            Assert.False(closeRaised);
         }
     }
 }
