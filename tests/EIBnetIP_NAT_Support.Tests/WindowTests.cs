@@ -80,11 +80,14 @@ namespace EIBnetIP_NAT_Support.Tests
         {
             Timer t = new Timer();
             int ticks = 0;
+            int active = 0;
             t.Interval = 100;
             t.Tick += delegate
             {
                 Form f = Application.OpenForms[Application.OpenForms.Count - 1];
-                if (f.GetType().Name == className && (f == Form.ActiveForm || ++ticks > 50))
+                // Mono tells that a form is active before it raises Activated, so one tick more is
+                // waited for.
+                if (f.GetType().Name == className && ((f == Form.ActiveForm && ++active > 1) || ++ticks > 50))
                 {
                     t.Dispose();
                     answer(f);
