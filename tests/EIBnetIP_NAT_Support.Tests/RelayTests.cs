@@ -10,6 +10,10 @@ namespace EIBnetIP_NAT_Support.Tests
     {
         private static readonly byte[] NoEndpoint = { 0x08, 0x01, 0, 0, 0, 0, 0, 0 };
         private static readonly byte[] RelayEndpoint = { 0x08, 0x01, 127, 0, 0, 1, 0x0E, 0x57 };
+        /// <summary>
+        /// A TUNNELING_REQUEST on channel 7 that carries a group write.
+        /// </summary>
+        private static readonly byte[] GroupWrite = Relay.Frame(0x0420, 0x04, 0x07, 0x00, 0x00, 0x29, 0x00, 0xBC, 0xE0, 0x11, 0x01, 0x0A, 0x03, 0x01, 0x00, 0x81);
 
         private static byte[] Part(byte[] frame, int pos, int count)
         {
@@ -18,20 +22,28 @@ namespace EIBnetIP_NAT_Support.Tests
             return p;
         }
 
+        /// <summary>
+        /// The tool's connect request reaches the device with both endpoints 0.0.0.0:0, and the
+        /// device's response reaches the tool with the relay's endpoint and the channel.
+        /// </summary>
+        private static void AssertConnectRewritten(Relay r, byte conType, byte chid)
+        {
+            byte[] req = r.Connect(conType, r.ToolCtrl, r.ToolData);
+            Assert.Equal(NoEndpoint, Part(req, 6, 8));
+            Assert.Equal(NoEndpoint, Part(req, 14, 8));
+
+            byte[] resp = r.Accept(chid, conType, r.ToolCtrl);
+            Assert.Equal(RelayEndpoint, Part(resp, 8, 8));
+            Assert.Equal(chid, resp[6]);
+        }
+
         [Fact]
         public void TunnellingConnectionIsRelayedWithEndpointsRewritten()
         {
             using (Relay r = new Relay())
             {
-                byte[] req = r.Connect(0x04, r.ToolCtrl, r.ToolData);
-                Assert.Equal(NoEndpoint, Part(req, 6, 8));
-                Assert.Equal(NoEndpoint, Part(req, 14, 8));
-
-                byte[] resp = r.Accept(0x07, 0x04, r.ToolCtrl);
-                Assert.Equal(RelayEndpoint, Part(resp, 8, 8));
-                Assert.Equal(0x07, resp[6]);
-
-                r.AssertToTool(Relay.Frame(0x0420, 0x04, 0x07, 0x00, 0x00, 0x29, 0x00, 0xBC, 0xE0, 0x11, 0x01, 0x0A, 0x03, 0x01, 0x00, 0x81), r.ToolData);
+                AssertConnectRewritten(r, 0x04, 0x07);
+                r.AssertToTool(GroupWrite, r.ToolData);
                 r.AssertToDevice(r.ToolData, Relay.Frame(0x0421, 0x04, 0x07, 0x00, 0x00));
                 r.AssertToDevice(r.ToolData, Relay.Frame(0x0420, 0x04, 0x07, 0x01, 0x00, 0x11, 0x00, 0xBC, 0xE0, 0x00, 0x00, 0x0A, 0x03, 0x01, 0x00, 0x80));
                 r.AssertToTool(Relay.Frame(0x0421, 0x04, 0x07, 0x01, 0x00), r.ToolData);
@@ -43,11 +55,7 @@ namespace EIBnetIP_NAT_Support.Tests
         {
             using (Relay r = new Relay())
             {
-                byte[] req = r.Connect(0x03, r.ToolCtrl, r.ToolData);
-                Assert.Equal(NoEndpoint, Part(req, 6, 8));
-                Assert.Equal(NoEndpoint, Part(req, 14, 8));
-                Assert.Equal(RelayEndpoint, Part(r.Accept(0x09, 0x03, r.ToolCtrl), 8, 8));
-
+                AssertConnectRewritten(r, 0x03, 0x09);
                 r.AssertToTool(Relay.Frame(0x0310, 0x04, 0x09, 0x00, 0x00, 0xFC, 0x00, 0x00, 0x01, 0x01, 0x01), r.ToolData);
                 r.AssertToDevice(r.ToolData, Relay.Frame(0x0311, 0x04, 0x09, 0x00, 0x00));
                 r.AssertToDevice(r.ToolData, Relay.Frame(0x0310, 0x04, 0x09, 0x01, 0x00, 0xFC, 0x00, 0x00, 0x01, 0x01, 0x01));
@@ -86,7 +94,7 @@ namespace EIBnetIP_NAT_Support.Tests
                 Assert.Equal(RelayEndpoint, Part(r.Receive(r.ToolCtrl), 8, 8));
                 r.AssertToDevice(r.ToolCtrl, Relay.Frame(0x020A, 0x07, 0x00));
 
-                r.FromDevice(Relay.Frame(0x0420, 0x04, 0x07, 0x00, 0x00, 0x29, 0x00, 0xBC, 0xE0, 0x11, 0x01, 0x0A, 0x03, 0x01, 0x00, 0x81));
+                r.FromDevice(GroupWrite);
                 Assert.True(Relay.Dropped(r.ToolData));
             }
         }
@@ -115,7 +123,7 @@ namespace EIBnetIP_NAT_Support.Tests
                 r.Connect(0x04, r.ToolCtrl, r.ToolData);
                 r.Accept(0x07, 0x04, r.ToolCtrl);
 
-                byte[] otherVersion = Relay.Frame(0x0420, 0x04, 0x07, 0x00, 0x00, 0x29, 0x00, 0xBC, 0xE0, 0x11, 0x01, 0x0A, 0x03, 0x01, 0x00, 0x81);
+                byte[] otherVersion = (byte[])GroupWrite.Clone();
                 otherVersion[1] = 0x20;
                 r.FromDevice(otherVersion);
                 Assert.True(Relay.Dropped(r.ToolData));
