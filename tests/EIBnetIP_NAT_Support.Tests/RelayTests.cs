@@ -146,6 +146,13 @@ namespace EIBnetIP_NAT_Support.Tests
                 r.Device.Close();
                 r.FromTool(r.ToolCtrl, Relay.Frame(0x0205, Relay.Concat(Relay.Hpai(r.ToolCtrl), Relay.Hpai(r.ToolData), new byte[] { 0x04, 0x04, 0x02, 0x00 })));
                 Assert.True(raised.WaitOne(3000));
+
+                // The tool goes on sending; a refused send must not end the process.
+                for (int i = 0; i < 3; i++)
+                {
+                    r.FromTool(r.ToolData, GroupWrite);
+                    Thread.Sleep(100);
+                }
             }
 
             bool closeRaised = false;
