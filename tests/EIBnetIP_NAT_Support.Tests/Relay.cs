@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
-using EIBnetIP_NAT_Support;
 
 // Every relay binds 127.0.0.1:3671, so no two tests may run at once.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -144,7 +144,7 @@ namespace EIBnetIP_NAT_Support.Tests
                 r.Td.ErrorHandlers += delegate { raised.Set(); };
                 r.Ls.ErrorHandlers += delegate { };
                 r.Device.Close();
-                r.FromTool(r.ToolCtrl, Relay.Frame(0x0205, Relay.Concat(Relay.Hpai(r.ToolCtrl), Relay.Hpai(r.ToolData), new byte[] { 0x04, 0x04, 0x02, 0x00 })));
+                r.FromTool(r.ToolData, GroupWrite);
                 Assert.True(raised.WaitOne(3000));
 
                 // The tool goes on sending; a refused send must not end the process.

@@ -52,7 +52,7 @@ namespace EIBnetIP_NAT_Support.Tests
 
         private T Get<T>(string name) where T : Control
         {
-            return (T)m_Form.Controls[name];
+            return Get<T>(m_Form, name);
         }
 
         private static T Get<T>(Form f, string name) where T : Control
