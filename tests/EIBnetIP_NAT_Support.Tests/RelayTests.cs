@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using DALVINIA.Communication;
 using Xunit;
 
 namespace EIBnetIP_NAT_Support.Tests
@@ -13,7 +14,7 @@ namespace EIBnetIP_NAT_Support.Tests
         /// <summary>
         /// A TUNNELING_REQUEST on channel 7 that carries a group write.
         /// </summary>
-        private static readonly byte[] GroupWrite = Relay.Frame(0x0420, 0x04, 0x07, 0x00, 0x00, 0x29, 0x00, 0xBC, 0xE0, 0x11, 0x01, 0x0A, 0x03, 0x01, 0x00, 0x81);
+        internal static readonly byte[] GroupWrite = Relay.Frame(0x0420, 0x04, 0x07, 0x00, 0x00, 0x29, 0x00, 0xBC, 0xE0, 0x11, 0x01, 0x0A, 0x03, 0x01, 0x00, 0x81);
 
         private static byte[] Part(byte[] frame, int pos, int count)
         {
@@ -155,6 +156,14 @@ namespace EIBnetIP_NAT_Support.Tests
                 }
             }
 
+            // Before a handler is attached, an error must not end the process either.
+            using (Relay r = new Relay())
+            {
+                r.Device.Close();
+                r.FromTool(r.ToolData, GroupWrite);
+                Thread.Sleep(500);
+            }
+
             bool closeRaised = false;
             using (Relay r = new Relay())
             {
@@ -163,6 +172,44 @@ namespace EIBnetIP_NAT_Support.Tests
             }
             Thread.Sleep(500);
             Assert.False(closeRaised);
+        }
+    
+        /// <summary>
+        /// A socket whose handler takes a while, as a forward to a slow peer would.
+        /// </summary>
+        private class SlowCom : UDP_Com
+        {
+            public readonly ManualResetEvent Entered = new ManualResetEvent(false);
+            public bool Done;
+
+            public SlowCom(IPEndPoint ep) : base(ep)
+            {
+            }
+
+            protected override void OnReceiveUDPData(UDP_RMessage rm)
+            {
+                Entered.Set();
+                Thread.Sleep(500);
+                Done = true;
+            }
+        }
+
+        [Fact]
+        public void CloseWaitsForTheDatagramInHand()
+        {
+            IPEndPoint ep;
+            using (UdpClient free = Relay.Open())
+            {
+                ep = (IPEndPoint)free.Client.LocalEndPoint;
+            }
+            SlowCom com = new SlowCom(ep);
+            using (UdpClient c = Relay.Open())
+            {
+                c.Send(new byte[] { 1 }, 1, ep);
+            }
+            Assert.True(com.Entered.WaitOne(3000));
+            com.Close();
+            Assert.True(com.Done);
         }
     }
 }

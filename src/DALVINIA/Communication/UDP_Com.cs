@@ -67,7 +67,7 @@ namespace DALVINIA.Communication
             // receive as a normal shutdown and raises no error.
             m_ExitNow = true;
             m_sock.Close();
-            while ((!m_ReceiverThreadExit) && (!m_ReceiverWorkingThreadExit))
+            while ((!m_ReceiverThreadExit) || (!m_ReceiverWorkingThreadExit))
                 Thread.Sleep(100);
         }
 
@@ -238,8 +238,11 @@ namespace DALVINIA.Communication
 
         private void ErrorThread()
         {
-            // Throws if no subscriber is attached.
-            ErrorHandlers();
+            // An error raised before any subscriber is attached is dropped.
+            if (ErrorHandlers != null)
+            {
+                ErrorHandlers();
+            }
         }
 
         protected abstract void OnReceiveUDPData(UDP_RMessage rm);
