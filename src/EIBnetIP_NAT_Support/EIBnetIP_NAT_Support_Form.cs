@@ -358,6 +358,12 @@ namespace EIBnetIP_NAT_Support
 
 		private void ls_ErrorHandlers()
 		{
+			// Raised on the socket's error thread; the window is handled on its own thread.
+			if (InvokeRequired)
+			{
+				BeginInvoke (new DALVINIA.Communication.UDP_Com.OnReceiveError (ls_ErrorHandlers));
+				return;
+			}
 			if (ls_active)
 			{
 				MessageBox.Show ("Error in LocalServer", Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -367,6 +373,12 @@ namespace EIBnetIP_NAT_Support
 
 		private void td_ErrorHandlers()
 		{
+			// Raised on the socket's error thread; the window is handled on its own thread.
+			if (InvokeRequired)
+			{
+				BeginInvoke (new DALVINIA.Communication.UDP_Com.OnReceiveError (td_ErrorHandlers));
+				return;
+			}
 			if (ls_active)
 			{
 				MessageBox.Show ("Error in TunDev", Text, MessageBoxButtons.OK, MessageBoxIcon.Error);

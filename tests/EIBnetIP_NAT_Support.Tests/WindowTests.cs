@@ -98,14 +98,15 @@ namespace EIBnetIP_NAT_Support.Tests
 
         /// <summary>
         /// Answers the next message box with OK and returns a holder for its text, which under Mono
-        /// only a private field keeps.
+        /// only a private field keeps, and for a note if the box ran off this thread.
         /// </summary>
         private static string[] OnNextMessage()
         {
-            string[] text = new string[1];
+            string[] text = new string[2];
             OnNextModal("MessageBoxForm", delegate (Form f)
             {
                 text[0] = (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                text[1] = f.InvokeRequired ? "shown off the window's thread" : null;
                 ((Button)f.Controls[0]).PerformClick();
             });
             return text;
@@ -261,6 +262,32 @@ namespace EIBnetIP_NAT_Support.Tests
                 start.PerformClick();
             }
             Assert.NotNull(message[0]);
+            Assert.Equal("Start", start.Text);
+            Assert.False(RelayOpen());
+        }
+    
+        [Fact]
+        public void AnErrorWhileRelayingShowsOnTheWindowsThreadAndStopsTheRelay()
+        {
+            UdpClient device = Relay.Open();
+            Show("127.0.0.1", ((IPEndPoint)device.Client.LocalEndPoint).Port);
+            Get<ListBox>("LSB_TunDevs").SelectedIndex = 0;
+            Button start = Get<Button>("BTN_Start");
+            start.PerformClick();
+            device.Close();
+
+            string[] message = OnNextMessage();
+            using (UdpClient tool = Relay.Open())
+            {
+                tool.Send(RelayTests.GroupWrite, RelayTests.GroupWrite.Length, new IPEndPoint(IPAddress.Loopback, 3671));
+            }
+            for (int i = 0; i < 50 && start.Text != "Start"; i++)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.Equal("Error in TunDev", message[0]);
+            Assert.Null(message[1]);
             Assert.Equal("Start", start.Text);
             Assert.False(RelayOpen());
         }
