@@ -149,6 +149,7 @@ namespace EIBnetIP_NAT_Support
 		#endregion
 
 		private TunDevListEntry	m_tdle;
+		private bool			m_tdleShown;
 
 		public TunDevListEntry TD_ListEntry
 		{
@@ -158,17 +159,23 @@ namespace EIBnetIP_NAT_Support
 
 			set {
 				this.m_tdle = value;
+				this.m_tdleShown = false;
 			}
 		}
 
 		/// <summary>
-		/// Runs on every activation, so the fields reload from the entry each time; TD_ListEntry
-		/// must be set before the dialog is shown.
+		/// Loads the fields from the entry on the first activation after TD_ListEntry is set, so a
+		/// later activation keeps what was typed; TD_ListEntry must be set before the dialog is shown.
 		/// </summary>
 		protected override void OnActivated(EventArgs e)
 		{
 			base.OnActivated (e);
 			
+			if (this.m_tdleShown)
+			{
+				return;
+			}
+			this.m_tdleShown = true;
 			this.EDT_DnsOrIPAddress.Text	= this.m_tdle.IPAddrOrDns;
 			this.EDT_Port.Text				= this.m_tdle.Port.ToString();
 
