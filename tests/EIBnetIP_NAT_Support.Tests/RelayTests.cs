@@ -173,7 +173,7 @@ namespace EIBnetIP_NAT_Support.Tests
             Thread.Sleep(500);
             Assert.False(closeRaised);
         }
-    
+
         /// <summary>
         /// A socket whose handler takes a while, as a forward to a slow peer would.
         /// </summary>

@@ -265,7 +265,7 @@ namespace EIBnetIP_NAT_Support.Tests
             Assert.Equal("Start", start.Text);
             Assert.False(RelayOpen());
         }
-    
+
         [Fact]
         public void AnErrorWhileRelayingShowsOnTheWindowsThreadAndStopsTheRelay()
         {
