@@ -201,26 +201,26 @@ namespace EIBnetIP_NAT_Support
                     else
                     {
                         /* replace IP adress (currently unknown) values with the new IP adress */
-                        if (!this.m_TDHPAI.Write(data, EIBnetIP_NAT_Support.LocalServer.CONRESP_HPAI_POS))
+                        if (!this.m_TDHPAI.Write(data, CONRESP_HPAI_POS))
                         {
                             return;
                         }
 
                         /* distinguish between different connection types */ 
-                        if (data[EIBnetIP_NAT_Support.LocalServer.CONRESP_CONTYPE_POS] == 0x03) /* device management connection */
+                        if (data[CONRESP_CONTYPE_POS] == 0x03) /* device management connection */
                         {
                             /* store channel ID */
-                            this.m_ecDev.ChannelID = data[EIBnetIP_NAT_Support.LocalServer.CONRESP_CHID_POS];
+                            this.m_ecDev.ChannelID = data[CONRESP_CHID_POS];
 
                             if (this.m_ETSDevCtrlEP != null)
                             {
                                 SendData(data, this.m_ETSDevCtrlEP);
                             }
                         }
-                        else if (data[EIBnetIP_NAT_Support.LocalServer.CONRESP_CONTYPE_POS] == 0x04) /* tunnel connection */
+                        else if (data[CONRESP_CONTYPE_POS] == 0x04) /* tunnel connection */
                         {
                             /* store channel ID */
-                            this.m_ecTun.ChannelID = data[EIBnetIP_NAT_Support.LocalServer.CONRESP_CHID_POS];
+                            this.m_ecTun.ChannelID = data[CONRESP_CHID_POS];
 
                             if (this.m_ETSTunCtrlEP != null)
                             {
@@ -243,23 +243,23 @@ namespace EIBnetIP_NAT_Support
                     
                     // When both channel IDs are equal, the tunnel wins, because it is checked
                     // first.
-                    if (data[EIBnetIP_NAT_Support.LocalServer.CONSTATERESP_CHID_POS] == this.m_ecTun.ChannelID && this.m_ETSTunCtrlEP != null)
+                    if (data[CONSTATERESP_CHID_POS] == this.m_ecTun.ChannelID && this.m_ETSTunCtrlEP != null)
                     {
                         SendData(data, this.m_ETSTunCtrlEP);
                     }
-                    else if (data[EIBnetIP_NAT_Support.LocalServer.CONSTATERESP_CHID_POS] == this.m_ecDev.ChannelID && this.m_ETSDevCtrlEP != null)
+                    else if (data[CONSTATERESP_CHID_POS] == this.m_ecDev.ChannelID && this.m_ETSDevCtrlEP != null)
                     {
                         SendData(data, this.m_ETSDevCtrlEP);
                     }
                     break;
                 case DISCONNECT_REQUEST:
                     /* replace IP adress (currently unknown) values with the new IP adress */
-                    if (!this.m_TDHPAI.Write(data, EIBnetIP_NAT_Support.LocalServer.DISCONREQ_HPAI_POS))
+                    if (!this.m_TDHPAI.Write(data, DISCONREQ_HPAI_POS))
                     {
                         return;
                     }
 
-                    if (data[EIBnetIP_NAT_Support.LocalServer.DISCONREQ_CHID_POS] == this.m_ecTun.ChannelID && this.m_ETSTunCtrlEP != null)
+                    if (data[DISCONREQ_CHID_POS] == this.m_ecTun.ChannelID && this.m_ETSTunCtrlEP != null)
                     {
                         SendData(data, this.m_ETSTunCtrlEP);
                         // After forwarding, the endpoints are cleared so no more frames are sent
@@ -270,7 +270,7 @@ namespace EIBnetIP_NAT_Support
                         m_ecTun.Control.Clear();
                         m_ecTun.Data.Clear();
 					}
-                    else if (data[EIBnetIP_NAT_Support.LocalServer.DISCONREQ_CHID_POS] == this.m_ecDev.ChannelID && this.m_ETSDevCtrlEP != null)
+                    else if (data[DISCONREQ_CHID_POS] == this.m_ecDev.ChannelID && this.m_ETSDevCtrlEP != null)
                     {
                         SendData(data, this.m_ETSDevCtrlEP);
                         this.m_ETSDevCtrlEP = null;
@@ -288,12 +288,12 @@ namespace EIBnetIP_NAT_Support
                     }
 
                     /* check status */
-                    if (data[EIBnetIP_NAT_Support.LocalServer.DISCONRESP_STATUS_POS] != 0x00)
+                    if (data[DISCONRESP_STATUS_POS] != 0x00)
                     {
                         return;
                     }
 
-                    if (data[EIBnetIP_NAT_Support.LocalServer.DISCONRESP_CHID_POS] == this.m_ecTun.ChannelID && this.m_ETSTunCtrlEP != null)
+                    if (data[DISCONRESP_CHID_POS] == this.m_ecTun.ChannelID && this.m_ETSTunCtrlEP != null)
                     {
                         SendData(data, this.m_ETSTunCtrlEP);
                         this.m_ETSTunCtrlEP = null;
@@ -302,7 +302,7 @@ namespace EIBnetIP_NAT_Support
                         m_ecTun.Control.Clear();
                         m_ecTun.Data.Clear();
                     }
-                    else if (data[EIBnetIP_NAT_Support.LocalServer.DISCONRESP_CHID_POS] == this.m_ecDev.ChannelID && this.m_ETSDevCtrlEP != null)
+                    else if (data[DISCONRESP_CHID_POS] == this.m_ecDev.ChannelID && this.m_ETSDevCtrlEP != null)
                     {
                         SendData(data, this.m_ETSDevCtrlEP);
                         this.m_ETSDevCtrlEP = null;
@@ -366,15 +366,15 @@ namespace EIBnetIP_NAT_Support
                     }
                     
                     /* distinguish between different connection types */
-                    if (rm.data[EIBnetIP_NAT_Support.LocalServer.CONREQ_CONTYPE_POS] == 0x03) /* device management connection */
+                    if (rm.data[CONREQ_CONTYPE_POS] == 0x03) /* device management connection */
                     {
                         /* read Control Endpoint HPAI */
-                        if (!this.m_ecDev.Control.Read(rm.data, EIBnetIP_NAT_Support.LocalServer.CONREQ_HPAI_POS_CTRL)) /* update Control Endpoint HPAI information in conntab */
+                        if (!this.m_ecDev.Control.Read(rm.data, CONREQ_HPAI_POS_CTRL)) /* update Control Endpoint HPAI information in conntab */
                         {
                             return;
                         }
                         /* read new data endpoint */
-                        if (!this.m_ecDev.Data.Read(rm.data, EIBnetIP_NAT_Support.LocalServer.CONREQ_HPAI_POS_DATA)) /* update Data Endpoint HPAI information in conntab */
+                        if (!this.m_ecDev.Data.Read(rm.data, CONREQ_HPAI_POS_DATA)) /* update Data Endpoint HPAI information in conntab */
                         {
                             return;
                         }
@@ -394,27 +394,27 @@ namespace EIBnetIP_NAT_Support
                         this.m_LastConnReqTun = false;
 
                         /* write new Control Endpoint HPAI */
-                        if (!this.m_ecDev.Control.Write(rm.data, EIBnetIP_NAT_Support.LocalServer.CONREQ_HPAI_POS_CTRL)) /* write back the modified reference as it gets initialized new every time (struct) */
+                        if (!this.m_ecDev.Control.Write(rm.data, CONREQ_HPAI_POS_CTRL)) /* write back the modified reference as it gets initialized new every time (struct) */
                         {
                             return;
                         }
                         /* write new Data Endpoint HPAI */
-                        if (!this.m_ecDev.Data.Write(rm.data, EIBnetIP_NAT_Support.LocalServer.CONREQ_HPAI_POS_DATA))
+                        if (!this.m_ecDev.Data.Write(rm.data, CONREQ_HPAI_POS_DATA))
                         {
                             return;
                         }
 
 						m_td.SendDataToTunDev(rm.data);
 					}
-                    else if (rm.data[EIBnetIP_NAT_Support.LocalServer.CONREQ_CONTYPE_POS] == 0x04) /* tunnel connection */
+                    else if (rm.data[CONREQ_CONTYPE_POS] == 0x04) /* tunnel connection */
                     {
                         /* read Control Endpoint HPAI */
-                        if (!this.m_ecTun.Control.Read(rm.data, EIBnetIP_NAT_Support.LocalServer.CONREQ_HPAI_POS_CTRL)) /* update Control Endpoint HPAI information in conntab */
+                        if (!this.m_ecTun.Control.Read(rm.data, CONREQ_HPAI_POS_CTRL)) /* update Control Endpoint HPAI information in conntab */
                         {
                             return;
                         }
                         /* read new data endpoint */
-                        if (!this.m_ecTun.Data.Read(rm.data, EIBnetIP_NAT_Support.LocalServer.CONREQ_HPAI_POS_DATA)) /* update Data Endpoint HPAI information in conntab */
+                        if (!this.m_ecTun.Data.Read(rm.data, CONREQ_HPAI_POS_DATA)) /* update Data Endpoint HPAI information in conntab */
                         {
                             return;
                         }
@@ -432,12 +432,12 @@ namespace EIBnetIP_NAT_Support
                         this.m_LastConnReqTun = true;
 
                         /* write new Control Endpoint HPAI */
-                        if (!this.m_ecTun.Control.Write(rm.data, EIBnetIP_NAT_Support.LocalServer.CONREQ_HPAI_POS_CTRL)) /* write back the modified reference as it gets initialized new every time (struct) */
+                        if (!this.m_ecTun.Control.Write(rm.data, CONREQ_HPAI_POS_CTRL)) /* write back the modified reference as it gets initialized new every time (struct) */
                         {
                             return;
                         }
                         /* write new Data Endpoint HPAI */
-                        if (!this.m_ecTun.Data.Write(rm.data, EIBnetIP_NAT_Support.LocalServer.CONREQ_HPAI_POS_DATA))
+                        if (!this.m_ecTun.Data.Write(rm.data, CONREQ_HPAI_POS_DATA))
                         {
                             return;
                         }
@@ -452,7 +452,7 @@ namespace EIBnetIP_NAT_Support
                     break;
                 case CONNECTIONSTATE_REQUEST:
                     /* replace IP adress (currently unknown) values with the new IP adress */
-                    if (!this.m_HPAI_Temp.Write(rm.data, EIBnetIP_NAT_Support.LocalServer.CONSTATEREQ_HPAI_POS))
+                    if (!this.m_HPAI_Temp.Write(rm.data, CONSTATEREQ_HPAI_POS))
                     {
                         return;
                     }
@@ -460,7 +460,7 @@ namespace EIBnetIP_NAT_Support
                     break;
                 case DISCONNECT_REQUEST:
                     /* replace IP adress (currently unknown) values with the new IP adress */
-                    if (!this.m_HPAI_Temp.Write(rm.data, EIBnetIP_NAT_Support.LocalServer.DISCONREQ_HPAI_POS))
+                    if (!this.m_HPAI_Temp.Write(rm.data, DISCONREQ_HPAI_POS))
                     {
                         return;
                     }
