@@ -50,9 +50,7 @@ namespace EIBnetIP_NAT_Support
 					return false;
 				}
 
-				long ipadd = br.ReadUInt32 ();
-
-				m_IPAddress = new IPAddress (ipadd & 0xffffffff);
+				m_IPAddress = new IPAddress (br.ReadUInt32 ());
 				// The port is big-endian on the wire. Bytes 0x0E 0x57 read as 0x570E and swap to
 				// 3671.
 				m_Port = (ushort) IPAddress.NetworkToHostOrder ((short) br.ReadUInt16 ());
@@ -81,7 +79,7 @@ namespace EIBnetIP_NAT_Support
 				// Only a 4-byte address fits the 8 bytes checked above. A longer one makes the
 				// write throw, which returns false.
 				bw.Write (m_IPAddress.GetAddressBytes ());
-				bw.Write (IPAddress.HostToNetworkOrder ((short) (m_Port & 0xffff)));
+				bw.Write (IPAddress.HostToNetworkOrder ((short) m_Port));
 			}
 			catch
 			{

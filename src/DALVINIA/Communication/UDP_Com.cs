@@ -97,8 +97,7 @@ namespace DALVINIA.Communication
             // Silently does nothing on a connected socket.
             if (!IsConnected)
             {
-                EndPoint ep = RemoteEndpoint;
-                m_sock.SendTo(data, ep);
+                m_sock.SendTo(data, RemoteEndpoint);
             }
         }
 
