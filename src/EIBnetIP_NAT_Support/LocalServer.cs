@@ -110,7 +110,7 @@ namespace EIBnetIP_NAT_Support
         /// Holds IPAddress.Any with port 0. It is written into requests going to the device so that
         /// the device answers to the address the packet came from.
         /// </summary>
-        private EIBnetIP_HPAI m_HPAI_Temp;
+        private EIBnetIP_HPAI m_AnyHPAI;
 
         private IPEndPoint m_ETSTunCtrlEP;
         private IPEndPoint m_ETSTunDataEP;
@@ -153,11 +153,11 @@ namespace EIBnetIP_NAT_Support
             this.m_TDHPAI.ipaddr = IPAddress.Loopback;
             this.m_TDHPAI.Port = 3671;
 
-            this.m_HPAI_Temp = new EIBnetIP_HPAI();
-            this.m_HPAI_Temp.Length = 0x08;
-            this.m_HPAI_Temp.ProtType = 0x01;
-            this.m_HPAI_Temp.ipaddr = IPAddress.Any;
-            this.m_HPAI_Temp.Port = 0x0000;
+            this.m_AnyHPAI = new EIBnetIP_HPAI();
+            this.m_AnyHPAI.Length = 0x08;
+            this.m_AnyHPAI.ProtType = 0x01;
+            this.m_AnyHPAI.ipaddr = IPAddress.Any;
+            this.m_AnyHPAI.Port = 0x0000;
         }
 
         /* receive packets from gateway */
@@ -452,7 +452,7 @@ namespace EIBnetIP_NAT_Support
                     break;
                 case CONNECTIONSTATE_REQUEST:
                     /* replace IP adress (currently unknown) values with the new IP adress */
-                    if (!this.m_HPAI_Temp.Write(rm.data, CONSTATEREQ_HPAI_POS))
+                    if (!this.m_AnyHPAI.Write(rm.data, CONSTATEREQ_HPAI_POS))
                     {
                         return;
                     }
@@ -460,7 +460,7 @@ namespace EIBnetIP_NAT_Support
                     break;
                 case DISCONNECT_REQUEST:
                     /* replace IP adress (currently unknown) values with the new IP adress */
-                    if (!this.m_HPAI_Temp.Write(rm.data, DISCONREQ_HPAI_POS))
+                    if (!this.m_AnyHPAI.Write(rm.data, DISCONREQ_HPAI_POS))
                     {
                         return;
                     }
