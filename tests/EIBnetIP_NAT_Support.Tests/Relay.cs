@@ -96,7 +96,7 @@ namespace EIBnetIP_NAT_Support.Tests
             }
         }
 
-        public void FromTool(UdpClient c, byte[] frame)
+        public static void FromTool(UdpClient c, byte[] frame)
         {
             c.Send(frame, frame.Length, new IPEndPoint(IPAddress.Loopback, 3671));
         }

@@ -62,7 +62,7 @@ namespace EIBnetIP_NAT_Support.Tests
                 r.AssertToDevice(r.ToolData, Relay.Frame(0x0310, 0x04, 0x09, 0x01, 0x00, 0xFC, 0x00, 0x00, 0x01, 0x01, 0x01));
                 r.AssertToTool(Relay.Frame(0x0311, 0x04, 0x09, 0x01, 0x00), r.ToolData);
 
-                r.FromTool(r.ToolCtrl, Relay.Frame(0x0209, Relay.Concat(new byte[] { 0x09, 0x00 }, Relay.Hpai(r.ToolCtrl))));
+                Relay.FromTool(r.ToolCtrl, Relay.Frame(0x0209, Relay.Concat(new byte[] { 0x09, 0x00 }, Relay.Hpai(r.ToolCtrl))));
                 Assert.Equal(NoEndpoint, Part(r.Receive(r.Device), 8, 8));
                 r.AssertToTool(Relay.Frame(0x020A, 0x09, 0x00), r.ToolCtrl);
 
@@ -83,7 +83,7 @@ namespace EIBnetIP_NAT_Support.Tests
                 r.Connect(0x03, devCtrl, devData);
                 r.Accept(0x09, 0x03, devCtrl);
 
-                r.FromTool(devCtrl, Relay.Frame(0x0207, Relay.Concat(new byte[] { 0x09, 0x00 }, Relay.Hpai(devCtrl))));
+                Relay.FromTool(devCtrl, Relay.Frame(0x0207, Relay.Concat(new byte[] { 0x09, 0x00 }, Relay.Hpai(devCtrl))));
                 Assert.Equal(NoEndpoint, Part(r.Receive(r.Device), 8, 8));
                 r.AssertToTool(Relay.Frame(0x0208, 0x09, 0x00), devCtrl);
                 r.AssertToTool(Relay.Frame(0x0208, 0x07, 0x00), r.ToolCtrl);
@@ -131,7 +131,7 @@ namespace EIBnetIP_NAT_Support.Tests
 
                 byte[] otherHeaderLength = Relay.Frame(0x0421, 0x04, 0x07, 0x00, 0x00);
                 otherHeaderLength[0] = 0x08;
-                r.FromTool(r.ToolData, otherHeaderLength);
+                Relay.FromTool(r.ToolData, otherHeaderLength);
                 Assert.True(Relay.Dropped(r.Device));
             }
         }
@@ -145,13 +145,13 @@ namespace EIBnetIP_NAT_Support.Tests
                 r.Td.ErrorHandlers += delegate { raised.Set(); };
                 r.Ls.ErrorHandlers += delegate { };
                 r.Device.Close();
-                r.FromTool(r.ToolData, GroupWrite);
+                Relay.FromTool(r.ToolData, GroupWrite);
                 Assert.True(raised.WaitOne(3000));
 
                 // The tool goes on sending; a refused send must not end the process.
                 for (int i = 0; i < 3; i++)
                 {
-                    r.FromTool(r.ToolData, GroupWrite);
+                    Relay.FromTool(r.ToolData, GroupWrite);
                     Thread.Sleep(100);
                 }
             }
@@ -160,7 +160,7 @@ namespace EIBnetIP_NAT_Support.Tests
             using (Relay r = new Relay())
             {
                 r.Device.Close();
-                r.FromTool(r.ToolData, GroupWrite);
+                Relay.FromTool(r.ToolData, GroupWrite);
                 Thread.Sleep(500);
             }
 

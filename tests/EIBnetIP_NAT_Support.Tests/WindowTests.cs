@@ -279,7 +279,7 @@ namespace EIBnetIP_NAT_Support.Tests
             string[] message = OnNextMessage();
             using (UdpClient tool = Relay.Open())
             {
-                tool.Send(RelayTests.GroupWrite, RelayTests.GroupWrite.Length, new IPEndPoint(IPAddress.Loopback, 3671));
+                Relay.FromTool(tool, RelayTests.GroupWrite);
             }
             for (int i = 0; i < 50 && start.Text != "Start"; i++)
             {
